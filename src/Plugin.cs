@@ -88,7 +88,7 @@ public class Plugin : BaseUnityPlugin
         }
 
         if (meltdownClip.loadState == AudioDataLoadState.Loaded)
-            Logger.LogInfo($"Preloaded NuclearFusion.ogg ({meltdownClip.length}s, {meltdownClip.channels}ch)");
+            Logger.LogInfo($"Preloaded NuclearFusion.mp3 ({meltdownClip.length}s, {meltdownClip.channels}ch)");
         else
             Logger.LogError($"Audio preload failed, state: {meltdownClip.loadState}");
     }
