@@ -146,15 +146,16 @@ public class Plugin : BaseUnityPlugin
         }
 
         // Stop if we left the game (main menu)
-        if (isPlaying && audioSource != null)
+        if (isPlaying || wasTriggered)
         {
             // A null StartOfRound instance is taken to mean the round is gone, so the music stops
-            // at once without a fade and the trigger is re-armed for the next mission.
+            // at once without a fade and the trigger is re-armed for the next mission, also after
+            // a fade-out has already stopped it.
             var sor = GetStartOfRound();
             if (sor == null)
             {
                 Logger.LogInfo("StartOfRound gone (main menu?), stopping music.");
-                audioSource.Stop();
+                if (audioSource != null) audioSource.Stop();
                 isPlaying = false;
                 wasTriggered = false;
                 return;

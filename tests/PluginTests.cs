@@ -140,6 +140,12 @@ public class PluginTests : IDisposable
         Assert.False(Music().isPlaying);
         Assert.Equal(0.8f, Music().volume);
         Assert.Contains("Meltdown music stopped", log.ToString());
+        // The menu after the fade-out re-arms the trigger, so the next round's pull plays again.
+        StartOfRound.Instance = null;
+        Run(0.02f);
+        Land(docked: false, powered: false);
+        Run(0.1f);
+        Assert.True(Music().isPlaying);
     }
 
     [Fact]
