@@ -207,10 +207,10 @@ public class Plugin : BaseUnityPlugin
 
             // Matching is done on lower-cased object and clip names, so any playing source whose
             // name contains "meltdown" is muted, not only the facility's own.
-            bool isMeltdepartment = srcName.Contains("meltdown") || srcName.Contains("facilitymeltdown") ||
-                                    clipName.Contains("meltdown");
+            bool isMeltdown = srcName.Contains("meltdown") || srcName.Contains("facilitymeltdown") ||
+                              clipName.Contains("meltdown");
 
-            if (isMeltdepartment)
+            if (isMeltdown)
             {
                 // Both volume and mute are set, so the source stays silent even if only one of
                 // them is later reset.
