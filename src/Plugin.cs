@@ -126,10 +126,10 @@ public class Plugin : BaseUnityPlugin
             var allLungs = FindObjectsOfType(lungPropType);
             if (allLungs != null)
             {
-                foreach (var l in allLungs)
+                foreach (var lung in allLungs)
                 {
-                    bool docked = GetBool(l, "isLungDocked");
-                    bool powered = GetBool(l, "isLungPowered");
+                    bool docked = GetBool(lung, "isLungDocked");
+                    bool powered = GetBool(lung, "isLungPowered");
 
                     // A lung that is neither docked nor powered counts as pulled; the first one
                     // found triggers the music once, and wasTriggered keeps further polling from
